@@ -25,12 +25,12 @@ namespace DepthTransformer
             // The window closes itself after the 1.5-second fade.
             NOTIFICATION_TIPS_BOX.BeginAnimation(Grid.OpacityProperty,animation);
 
-            if (InterWaveStatus == LocalEnumeration.InterWaveStatus.STATUS_INTERWAVE_SBS)
+            if (InterWaveStatus == (int)EventBus.LocalEnumeration.InterWaveStatus.STATUS_INTERWAVE_SBS)
             {
                 NOTIFICATION_IMAGE.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Themes/images/icon_3d_sbs.png"));
                 this.NOTIFICATION_TEXT.Text = this.FindResource("tips_3d_mode").ToString(); //3D SBS Mode 
             }
-            else if (InterWaveStatus == LocalEnumeration.InterWaveStatus.STATUS_INTERWAVE_AI)
+            else if (InterWaveStatus == (int)EventBus.LocalEnumeration.InterWaveStatus.STATUS_INTERWAVE_AI)
             {
                 NOTIFICATION_IMAGE.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Themes/images/icon_2D-3D.png"));
                 this.NOTIFICATION_TEXT.Text = this.FindResource("tips_ai_mode").ToString(); //AI Mode  

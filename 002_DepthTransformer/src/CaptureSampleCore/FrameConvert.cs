@@ -1,4 +1,3 @@
-using AiStereoKitWrapper;
 using DepthTransformer.SYVOTIXStereoRender;
 using DepthTransformer.EventBus.LocalEnumeration;
 using DepthTransformer.WindowHelper;
@@ -21,7 +20,7 @@ namespace DepthTransformer.CaptureSampleCore
         private RenderTargetView stereoTargetView = null;
         private ShaderResourceView stereoResourceView = null;
         private YLStereoRenderCSharp stereoRenderCSharp = null;
-        private FrameCopy frameCopy = null;
+        private FormatRecognition frameCopy = null;
         private readonly object g_lock = new object();
         private RawViewportF viewportF;
 
@@ -93,7 +92,7 @@ namespace DepthTransformer.CaptureSampleCore
             stereoRenderCSharp.SetFrameSize(width, height);
             NLogService.WriteLog("stereoRender InitGraphicsDevice Success!");
 
-            frameCopy = new FrameCopy();
+            frameCopy = new FormatRecognition();
             frameCopy.Initialize(device);
             InitStereoTextureView(device, width, height);
 
