@@ -41,6 +41,8 @@ namespace Launcher
                 }
                 catch (Exception ex)
                 {
+                    Console.WriteLine(ex.Message);
+                    Environment.ExitCode = 1;
                 }
             }
         }

@@ -83,7 +83,7 @@ namespace DepthTransformer
                         }
                     case MessageId.SDSOLER_TRACKING:
                         {
-                            this.Prompt_Mark.Background = Brushes.Orange; //complete
+                            this.Prompt_Mark.Background = Brushes.Green; //complete
                             this.Prompt.Text = string.Empty;
                             break;
                         }

@@ -222,7 +222,7 @@ namespace DepthTransformer
             var autoStart = currentSender.IsChecked;
 
             // The preference is saved before the scheduled-task work starts, so the stored value
-            // follows the toggle even if that work fails or is cancelled.
+            // follows the toggle even if that work is cancelled; a failed delete turns it back on.
             Properties.Settings.Default.AutoStart = autoStart.GetValueOrDefault();
             Properties.Settings.Default.Save();
 
@@ -257,7 +257,13 @@ namespace DepthTransformer
                 }
                 else
                 {
-                    await Task.Run(() => DeleteTask(), _cancellationTokenSource.Token);
+                    // A failed delete leaves the logon task in place, so the toggle turns back on.
+                    if (!await Task.Run(() => DeleteTask(), _cancellationTokenSource.Token))
+                    {
+                        currentSender.IsChecked = true;
+                        Properties.Settings.Default.AutoStart = true;
+                        Properties.Settings.Default.Save();
+                    }
                 }
             }
             catch (OperationCanceledException)
@@ -297,7 +303,10 @@ namespace DepthTransformer
             textBox.Text = keyStr ?? "";
             SetHelperText(Shortcut_help, Visibility.Hidden);
 
+            // Restoring the index must not move focus back into the hotkey box.
+            Shortcut_Modifier.SelectionChanged -= Shortcut_Modifier_SelectionChanged;
             Shortcut_Modifier.SelectedIndex = GetModifierIndex(Properties.Settings.Default.StereoModifier);
+            Shortcut_Modifier.SelectionChanged += Shortcut_Modifier_SelectionChanged;
             ShortcutSettingsChanged?.Invoke(ShortcutType.Stereo);
         }
 
@@ -421,6 +430,7 @@ namespace DepthTransformer
             }
             catch (Exception ex)
             {
+                NLogService.WriteLog("删除任务失败：" + ex.ToString());
                 return false;
             }
         }
@@ -480,7 +490,7 @@ namespace DepthTransformer
                         if (!string.IsNullOrEmpty(argList[0]))
                         {
                             // 返回完整的域\用户名格式
-                            return Environment.MachineName + "\\" + argList[0];
+                            return argList[1] + "\\" + argList[0];
                         }
                     }
                 }
@@ -586,7 +596,7 @@ namespace DepthTransformer
             var stereo_modifier = Properties.Settings.Default.StereoModifier;
             var stereo_key = Properties.Settings.Default.StereoShortcutKey;
 
-            var stereo_repeat= (stereo_modifier==modifier&& stereo_key == modifier);
+            var stereo_repeat= (stereo_modifier==modifier&& stereo_key == key);
             if(stereo_repeat)
             {
                 return true;
@@ -594,7 +604,7 @@ namespace DepthTransformer
 
             var stereo_parax_add_modifier = Properties.Settings.Default.StereoShortcutParaxAddModifier;
             var stereo_parax_add_key = Properties.Settings.Default.StereoShortcutParaxAdd;
-            var parax_add_repeat = (stereo_parax_add_modifier == modifier && stereo_parax_add_key == modifier);
+            var parax_add_repeat = (stereo_parax_add_modifier == modifier && stereo_parax_add_key == key);
 
             if(parax_add_repeat)
             {
@@ -603,9 +613,9 @@ namespace DepthTransformer
 
             var stereo_parax_subtract_modifier = Properties.Settings.Default.StereoShortcutParaxSubtractModifier;
             var stereo_parax_subtract_key = Properties.Settings.Default.StereoShortcutParaxSubtract;
-            var parax_subtract_repeat = (stereo_parax_add_modifier == modifier && stereo_parax_add_key == modifier);
+            var parax_subtract_repeat = (stereo_parax_subtract_modifier == modifier && stereo_parax_subtract_key == key);
 
-            if (parax_add_repeat)
+            if (parax_subtract_repeat)
             {
                 return true;
             }

@@ -121,8 +121,11 @@ namespace DepthTransformer.CaptureSampleCore
             frameCopy = null;
 
             stereoResourceView?.Dispose();
+            stereoResourceView = null;
             stereoTargetView?.Dispose();
+            stereoTargetView = null;
             stereoTexture?.Dispose();
+            stereoTexture = null;
             Monitor.Exit(g_lock);
         }
 

@@ -72,12 +72,12 @@ namespace DepthTransformer.WebSocketModule
             Console.WriteLine($"收到消息: {message}");
             try
             {
-                // Doubles any backslash that is not followed by b, f, r, n, t, /, ' or ". For
-                // example, C:\x becomes C:\\x, so stray Windows paths do not make the JSON parse
-                // fail.
-                string regex = @"(\\[^bfrnt\\/'\""])";
+                // Keeps each escape pair (\b, \f, \r, \n, \t, \\, \/, \', \" or \uXXXX) as it is and
+                // doubles any other backslash. For example, C:\x becomes C:\\x, so stray Windows
+                // paths do not make the JSON parse fail.
+                string regex = @"(\\(?:[bfrnt\\/'\""]|u[0-9a-fA-F]{4}))|(\\)";
 
-                JObject jsonObj = JsonConvert.DeserializeObject<JObject>(System.Text.RegularExpressions.Regex.Replace(message, regex, @"\$1")); // 使用 Json.NET.JObject进行json转换
+                JObject jsonObj = JsonConvert.DeserializeObject<JObject>(System.Text.RegularExpressions.Regex.Replace(message, regex, "$1$2$2")); // 使用 Json.NET.JObject进行json转换
 
 
                 if (jsonObj != null)
@@ -112,37 +112,45 @@ namespace DepthTransformer.WebSocketModule
                 await webSocket.ConnectAsync(new Uri(uri), CancellationToken.None);
                 Console.WriteLine("WebSocket 连接已建立");
 
-                // A frame is handled per ReceiveAsync call without checking EndOfMessage. A
-                // message longer than 1024 bytes arrives in pieces, and each piece fails to parse
-                // on its own.
+                // Frames are gathered until EndOfMessage, so a message longer than 1024 bytes is
+                // decoded and parsed whole.
                 byte[] buffer = new byte[1024];
+                var message = new System.IO.MemoryStream();
 
                 while (!cancellationToken.IsCancellationRequested && webSocket.State == WebSocketState.Open)
                 {
-                    // The token is only checked between receives and is not passed in, so
-                    // cancellation waits for the next incoming frame.
-                    WebSocketReceiveResult result = await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                    // The token also cancels a receive that is waiting for the server.
+                    WebSocketReceiveResult result = await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), cancellationToken);
 
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
-                        // After this close the state is no longer Open and the loop ends. The
-                        // CloseAsync that follows may then throw, which the catch absorbs.
+                        // After this close the state is no longer Open and the loop ends.
                         await webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "关闭连接", CancellationToken.None);
                         Console.WriteLine("WebSocket 连接已关闭");
                     }
                     else
                     {
-                        string receivedMessage = Encoding.UTF8.GetString(buffer, 0, result.Count);
-                        ReceiveMessage(receivedMessage);
+                        message.Write(buffer, 0, result.Count);
+                        if (result.EndOfMessage)
+                        {
+                            string receivedMessage = Encoding.UTF8.GetString(message.ToArray());
+                            message.SetLength(0);
+                            ReceiveMessage(receivedMessage);
+                        }
                     }
                 }
 
                 // 关闭连接
-                await webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "关闭连接", CancellationToken.None);
+                if (webSocket.State == WebSocketState.Open)
+                {
+                    await webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "关闭连接", CancellationToken.None);
+                }
             }
             catch (Exception ex)
             {
                 Console.WriteLine($"错误: {ex.Message}");
+                // The caller sees the failure in the returned task.
+                throw;
             }
         }
 
